@@ -508,11 +508,10 @@ namespace HyberBb
 			}
 			else
             {
-				// Needs 0 <= start <= end <= 4000; the message text states this order the wrong
-				// way round.
+				// Needs 0 <= start <= end <= 4000.
 				if (PMTGainStart > PMTGainEnd || PMTGainStart < 0 || PMTGainEnd < 0 || PMTGainEnd > 4000)
 				{
-					System.Windows.MessageBox.Show("PMT starting gain must be larger than the ending gain. PMT gain values must be between 0 and 4000 counts.", "Input Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
+					System.Windows.MessageBox.Show("PMT starting gain must not be larger than the ending gain. PMT gain values must be between 0 and 4000 counts.", "Input Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
 					return;
 				}
 				if (PMTGainStep <= 0)
@@ -528,7 +527,7 @@ namespace HyberBb
 				// Needs 1 <= start <= end and end above 1.
 				if (StartDistance > EndDistance || StartDistance < 1 || EndDistance <= 1)
 				{
-					System.Windows.MessageBox.Show("Starting distance must be larger than the ending distance. Starting distance must be larger than or equal to 1mm", "Input Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
+					System.Windows.MessageBox.Show("Starting distance must not be larger than the ending distance. Starting distance must be larger than or equal to 1mm", "Input Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
 					return;
 				}
 				if (StepSize <= 0)
@@ -790,9 +789,8 @@ namespace HyberBb
 			{//Enough signal and not washing out the low gain or the raw.
 				for (int i = 0; i < boxcarHighOn.Count; ++i)
 				{
-					// Tests raw on, not raw net, for zero, so a zero net raw gives an infinite or
-					// NaN ratio.
-					double value = (boxcarRawOn[i] == 0) ? 0 : lpmtLowOn[i] / lpmtRawOn[i];
+					// A zero raw net signal plots as 0 instead of dividing by zero.
+					double value = (lpmtRawOn[i] == 0) ? 0 : lpmtLowOn[i] / lpmtRawOn[i];
 					gainRatioLP.AddDataPoint(1, wavelengths[i], value);
 				}
 				gainRatioLP.AddDataPoint(1, double.NaN, double.NaN);

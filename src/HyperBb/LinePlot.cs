@@ -78,9 +78,9 @@ namespace HyperBb
             lineSeries1 = new LineSeries() { Title = seriesName, MarkerSize = 3, StrokeThickness = 1, ItemsSource = data1 };
             // The bottom axis Key is the X label, so the series binds to that axis by name.
             lineSeries1.XAxisKey = xLabel;
-            // OxyPlot fills {2} with the X value, {3} with the Y axis title and {4} with the Y
-            // value. The X label is fixed to time in minutes whatever xLabel says.
-            lineSeries1.TrackerFormatString = "Time (min): {2:0.##}\n{3}: {4:0.##}";
+            // OxyPlot fills {1} with the X axis title, {2} with the X value, {3} with the Y axis
+            // title and {4} with the Y value.
+            lineSeries1.TrackerFormatString = "{1}: {2:0.##}\n{3}: {4:0.##}";
 
             Axes.Add(axY1);
             Axes.Add(axX);
@@ -136,10 +136,8 @@ namespace HyperBb
         {
             if (seriesNum == 0)
             {
-                // Removal happens only once the count exceeds the cap, so each series settles at
-                // maxNumDataPoint + 1 points: with 50000, the 50001st add keeps 50001, and every
-                // later add drops the oldest first.
-                if (data1.Count > maxNumDataPoint)
+                // Once a series holds maxNumDataPoint points, each add drops the oldest first.
+                if (data1.Count >= maxNumDataPoint)
                 {
                     data1.RemoveAt(0);
                 }
@@ -147,7 +145,7 @@ namespace HyperBb
             }
             else if (seriesNum == 1)
             {
-                if (data2.Count > maxNumDataPoint)
+                if (data2.Count >= maxNumDataPoint)
                 {
                     data2.RemoveAt(0);
                 }
@@ -155,7 +153,7 @@ namespace HyperBb
             }
             else
             {
-                if (data3.Count > maxNumDataPoint)
+                if (data3.Count >= maxNumDataPoint)
                 {
                     data3.RemoveAt(0);
                 }
