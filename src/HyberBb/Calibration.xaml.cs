@@ -447,7 +447,10 @@ namespace HyberBb
 		{
 			Properties.Settings.Default.PlotHighGain = false;
 			Properties.Settings.Default.Save();
-			rawBBSpecLP.data1.Clear();
+			lock (rawBBSpecLP.SyncRoot)
+			{
+				rawBBSpecLP.data1.Clear();
+			}
 			rawBBSpecLP.lineSeries1.Title = null;
 		}
 
@@ -462,7 +465,10 @@ namespace HyberBb
 		{
 			Properties.Settings.Default.PlotLowGain = false;
 			Properties.Settings.Default.Save();
-			rawBBSpecLP.data2.Clear();
+			lock (rawBBSpecLP.SyncRoot)
+			{
+				rawBBSpecLP.data2.Clear();
+			}
 			rawBBSpecLP.lineSeries2.Title = null;
 		}
 
@@ -477,7 +483,10 @@ namespace HyberBb
 		{
 			Properties.Settings.Default.PlotRaw = false;
 			Properties.Settings.Default.Save();
-			rawBBSpecLP.data3.Clear();
+			lock (rawBBSpecLP.SyncRoot)
+			{
+				rawBBSpecLP.data3.Clear();
+			}
 			rawBBSpecLP.lineSeries3.Title = null;
 		}
 		#endregion
@@ -992,9 +1001,10 @@ namespace HyberBb
 			CalTankPort.DiscardInBuffer();
 			Write2CalTank("mm " + distance_mm.ToString() + "\r");
 			string retVal = "";
-			// Blocks until the tank prints "Current Distance"; read timeouts are swallowed, so a
-			// tank that never answers keeps this thread looping forever.
-			while(!retVal.Contains("Current Distance"))  //I think this is what constitutes done.
+			// Waits until the tank prints "Current Distance". Read timeouts and a closed port are
+			// swallowed, so a tank that stops answering keeps this waiting until Stop clears
+			// Calibrating.
+			while(!retVal.Contains("Current Distance") && Calibrating)  //I think this is what constitutes done.
 			{
 				System.Threading.Thread.Sleep(500);
 				try
@@ -1160,13 +1170,12 @@ namespace HyberBb
 				{
 					// Trims the oldest points so each series holds under NumberOfScansToPlot scans
 					// once the new point is added; for example 3 scans of 12 wavelengths keeps at
-					// most 35 before adding.
-					while (rawBBSpecLP.data1.Count >= (NumberOfScansToPlot * numWavelengths))
+					// most 35 before adding. An unchecked channel is not trimmed, and its loop ends
+					// at once. Points are removed under the model's SyncRoot, as the UI thread
+					// clears them.
+					lock (rawBBSpecLP.SyncRoot)
 					{
-						// If the box is unchecked and data1 is still at or over the limit, this
-						// loop never ends; the uncheck handler clearing the series is what keeps
-						// it at zero.
-						if (Properties.Settings.Default.PlotHighGain)
+						while (Properties.Settings.Default.PlotHighGain && rawBBSpecLP.data1.Count >= (NumberOfScansToPlot * numWavelengths))
 						{
 							try
 							{
@@ -1174,10 +1183,7 @@ namespace HyberBb
 							}
 							catch { }
 						}
-					}
-					while (rawBBSpecLP.data2.Count >= (NumberOfScansToPlot * numWavelengths))
-					{
-						if (Properties.Settings.Default.PlotLowGain)
+						while (Properties.Settings.Default.PlotLowGain && rawBBSpecLP.data2.Count >= (NumberOfScansToPlot * numWavelengths))
 						{
 							try
 							{
@@ -1185,10 +1191,7 @@ namespace HyberBb
 							}
 							catch { }
 						}
-					}
-					while (rawBBSpecLP.data3.Count >= (NumberOfScansToPlot * numWavelengths))
-					{
-						if (Properties.Settings.Default.PlotRaw)
+						while (Properties.Settings.Default.PlotRaw && rawBBSpecLP.data3.Count >= (NumberOfScansToPlot * numWavelengths))
 						{
 							try
 							{
@@ -1197,9 +1200,12 @@ namespace HyberBb
 							catch { }
 						}
 					}
-					while (referenceLP.data1.Count >= (NumberOfScansToPlot * numWavelengths))
+					lock (referenceLP.SyncRoot)
 					{
-						referenceLP.data1.RemoveAt(0);
+						while (referenceLP.data1.Count >= (NumberOfScansToPlot * numWavelengths))
+						{
+							referenceLP.data1.RemoveAt(0);
+						}
 					}
 				}
 

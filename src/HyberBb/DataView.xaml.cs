@@ -168,8 +168,16 @@ namespace HyberBb
 					this.pmtGainLP.clearPlot();
 					this.depthLP.clearPlot();
 					// Parsing runs on a worker task so the blocking serial reads do not stall the
-					// UI thread.
-					Task.Factory.StartNew(ParseHBBSerialData);
+					// UI thread. The flag is raised here, before the worker starts, so a Stop
+					// pressed while it reads the preamble is not undone by it. A worker that
+					// throws while still scanning, such as on a read timeout or a short row,
+					// returns the UI to idle as Stop does.
+					CurrentlyPlottingData = true;
+					Task.Factory.StartNew(ParseHBBSerialData).ContinueWith(t => Dispatcher.Invoke(() =>
+					{
+						if (CurrentlyPlottingData)
+							StartStopButton_Click(null, null);
+					}), TaskContinuationOptions.OnlyOnFaulted);
 				}
 				catch
 				{
@@ -251,8 +259,6 @@ namespace HyberBb
 			// A single record object is reused and overwritten for every row.
 			newRecord = new RawDataRecordType();
 
-			CurrentlyPlottingData = true;
-
 			while (CurrentlyPlottingData)
 			{
 
@@ -312,26 +318,21 @@ namespace HyberBb
 						// At a scan boundary, each spectrum series is trimmed to (N-1) scans
 						// before the new scan's first point is added, so N scans are visible once
 						// it completes. For example, N=3 with 50 points per scan keeps 100 points.
-						while (this.rawBBSpecLP.data1.Count > ((NumberOfScansToPlot - 1) * spacesPerScan))
+						// An unchecked channel is not trimmed, and its loop ends at once. Points
+						// are removed under the model's SyncRoot, as the UI thread clears them.
+						lock (this.rawBBSpecLP.SyncRoot)
 						{
-							if (Properties.Settings.Default.PlotHighGain)
+							while (Properties.Settings.Default.PlotHighGain && this.rawBBSpecLP.data1.Count > ((NumberOfScansToPlot - 1) * spacesPerScan))
 							{
-								
 								try { this.rawBBSpecLP.data1.RemoveAt(0); }
 								catch { }
 							}
-						}
-						while (this.rawBBSpecLP.data2.Count > ((NumberOfScansToPlot - 1) * spacesPerScan))
-						{
-							if (Properties.Settings.Default.PlotLowGain)
+							while (Properties.Settings.Default.PlotLowGain && this.rawBBSpecLP.data2.Count > ((NumberOfScansToPlot - 1) * spacesPerScan))
 							{
 								try { this.rawBBSpecLP.data2.RemoveAt(0); }
 								catch { }
 							}
-						}
-						while (this.rawBBSpecLP.data3.Count > ((NumberOfScansToPlot - 1) * spacesPerScan))
-						{
-							if (Properties.Settings.Default.PlotRaw)
+							while (Properties.Settings.Default.PlotRaw && this.rawBBSpecLP.data3.Count > ((NumberOfScansToPlot - 1) * spacesPerScan))
 							{
 								try { this.rawBBSpecLP.data3.RemoveAt(0); }
 								catch { }
@@ -339,9 +340,12 @@ namespace HyberBb
 						}
 						// The reference series is always plotted, so it is trimmed without a
 						// settings check.
-						while (this.referenceLP.data1.Count > ((NumberOfScansToPlot - 1) * spacesPerScan))
+						lock (this.referenceLP.SyncRoot)
 						{
-							this.referenceLP.data1.RemoveAt(0);
+							while (this.referenceLP.data1.Count > ((NumberOfScansToPlot - 1) * spacesPerScan))
+							{
+								this.referenceLP.data1.RemoveAt(0);
+							}
 						}
 						endOfScan = false;
 					}
@@ -349,14 +353,18 @@ namespace HyberBb
 					// Gain and saturation are trimmed continuously to N full scans. Until the
 					// first scan wraps, spacesPerScan is 0 and nothing is trimmed. Both series get
 					// one point per row, so they are removed in pairs.
-					while ((spacesPerScan != 0) && (this.pmtGainLP.data1.Count > NumberOfScansToPlot*spacesPerScan))
+					lock (this.pmtGainLP.SyncRoot)
+					lock (this.depthLP.SyncRoot)
 					{
-						try
+						while ((spacesPerScan != 0) && (this.pmtGainLP.data1.Count > NumberOfScansToPlot*spacesPerScan))
 						{
-							this.pmtGainLP.data1.RemoveAt(0);
-							this.depthLP.data1.RemoveAt(0);
+							try
+							{
+								this.pmtGainLP.data1.RemoveAt(0);
+								this.depthLP.data1.RemoveAt(0);
+							}
+							catch { }
 						}
-						catch { }
 					}
 
 					// Net counts are on minus off for each enabled gain channel. Disabled channels
@@ -508,7 +516,10 @@ namespace HyberBb
 			Properties.Settings.Default.Save();
 			// Unchecking discards the stored points. Checking again does not bring them back; new
 			// points arrive only from later rows.
-			this.rawBBSpecLP.data1.Clear();
+			lock (this.rawBBSpecLP.SyncRoot)
+			{
+				this.rawBBSpecLP.data1.Clear();
+			}
 			this.rawBBSpecLP.lineSeries1.Title = null;
 		}
 
@@ -523,7 +534,10 @@ namespace HyberBb
 		{
 			Properties.Settings.Default.PlotLowGain = false;
 			Properties.Settings.Default.Save();
-			this.rawBBSpecLP.data2.Clear();
+			lock (this.rawBBSpecLP.SyncRoot)
+			{
+				this.rawBBSpecLP.data2.Clear();
+			}
 			this.rawBBSpecLP.lineSeries2.Title = null;
 		}
 
@@ -539,7 +553,10 @@ namespace HyberBb
 		{
 			Properties.Settings.Default.PlotRaw = false;
 			Properties.Settings.Default.Save();
-			this.rawBBSpecLP.data3.Clear();
+			lock (this.rawBBSpecLP.SyncRoot)
+			{
+				this.rawBBSpecLP.data3.Clear();
+			}
 			this.rawBBSpecLP.lineSeries3.Title = null;
 		}
 	}

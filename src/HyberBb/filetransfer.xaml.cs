@@ -36,6 +36,8 @@ namespace HyberBb
         bool Cancel; // For cancelling offload or delete
 
         bool _serialLineFree;
+        // Held while serialLineFree is tested and claimed, so two threads cannot both claim it.
+        readonly object serialLineLock = new object();
         public bool serialLineFree
         {
             get
@@ -53,6 +55,8 @@ namespace HyberBb
         string numFilesFound;
         [DllImport("shell32.dll")]
         public static extern IntPtr SHGetFileInfo(string pszPath, uint dwFileAttributes, ref SHFILEINFO psfi, uint cbSizeFileInfo, uint uFlags);
+        [DllImport("user32.dll")]
+        static extern bool DestroyIcon(IntPtr hIcon);
         public struct SHFILEINFO
         {
             public IntPtr hIcon;
@@ -178,7 +182,10 @@ namespace HyberBb
                                                               System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
                 }
                 catch { }
-                
+                // The icon belongs to the caller once copied, so it is destroyed here.
+                DestroyIcon(shfi.hIcon);
+                shfi.hIcon = IntPtr.Zero;
+
                 string filename = Path.GetFileName(allFiles[i]);
                 items.Add(new FileStats
                 {
@@ -203,8 +210,12 @@ namespace HyberBb
         {
             // serialLineFree acts as the lock on the serial port. Every action that talks to the
             // instrument checks it first and sets it to false before any port traffic.
-            if (!serialLineFree)
-                return;
+            lock (serialLineLock)
+            {
+                if (!serialLineFree)
+                    return;
+                serialLineFree = false;
+            }
             this.Dispatcher.Invoke((Action)(() =>
             {
                 MainWindow mw = (MainWindow)Window.GetWindow(this);
@@ -226,7 +237,6 @@ namespace HyberBb
                 Spinner.Visibility = Visibility.Visible; // Show the spinner
                 SpinTimer.Start(); // Start loading animation
             }));
-            serialLineFree = false;
 
             // The callback must be installed before getFileNames runs, because that call reports
             // the count through it as the listing arrives.
@@ -260,8 +270,11 @@ namespace HyberBb
                 else
                 {
                     // A failed listing is handled by calling the whole refresh again rather than
-                    // returning.
+                    // returning. The line is freed first so the call can claim it, and that call
+                    // does the closing steps below.
+                    serialLineFree = true;
                     RefreshInstrFiles();
+                    return;
                 }
             }
             
@@ -451,9 +464,12 @@ namespace HyberBb
         /// </summary>
         private void Offload_Click(object sender, RoutedEventArgs e)
         {
-            if (!serialLineFree)
-                return;
-            serialLineFree = false;
+            lock (serialLineLock)
+            {
+                if (!serialLineFree)
+                    return;
+                serialLineFree = false;
+            }
 
             if (!Directory.Exists(currentDir))
             {
@@ -564,11 +580,15 @@ namespace HyberBb
                 {
                     // Sizes come from the instrument listing as text and may contain thousands
                     // separators. With the invariant culture, "1,024" parses to 1024.
+                    // A size that does not parse counts as 0, so the list keeps one entry for each
+                    // selected file.
                     if (Int32.TryParse(files[num].Size, NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val))
                     {
                         fileSizeArray.Add(val);
                         totalSize += val;
                     }
+                    else
+                        fileSizeArray.Add(0);
                 }
                 YM.BytesTransfered += (object o, EventArgs a) =>
                 {
@@ -581,10 +601,10 @@ namespace HyberBb
 
                     // Gives the percentage of all selected bytes. For example, 1300 of 4000 total
                     // gives 32.5, which is shown as "32 %" after truncation.
-                    float overallRatio = (float)totalTransfered / (float)totalSize * 100;
+                    float overallRatio = totalSize == 0 ? 0 : (float)totalTransfered / (float)totalSize * 100;
                     // fileIndex only advances after a file is received, so it points at the size
-                    // of the file currently being offloaded.
-                    float fileRatio = (float)YM.filePosition / (float)fileSizeArray[fileIndex] * 100;
+                    // of the file currently being offloaded. A size of 0 shows 0 %.
+                    float fileRatio = fileSizeArray[fileIndex] == 0 ? 0 : (float)YM.filePosition / (float)fileSizeArray[fileIndex] * 100;
 
                     this.Dispatcher.Invoke((Action)(() =>
                     {
@@ -822,11 +842,12 @@ namespace HyberBb
         }
         private void cancelTransfer_Click(object sender, RoutedEventArgs e)
         {
-            // Cancel is only set when a YModem exists. The loop reads it after GetFile returns.
+            // Cancel is only set when a YModem exists. The loop reads it after GetFile returns,
+            // so it is set before the receive is cut short.
             if (YM != null)
             {
-                YM.CancelOffload();
                 Cancel = true;
+                YM.CancelOffload();
             }
         }
         private void Up_Dir_Click(object sender, RoutedEventArgs e)
@@ -859,15 +880,23 @@ namespace HyberBb
                 {
                     if (!string.IsNullOrEmpty(newFolderNameWindow.Answer))
                     {
-                        string path = Path.Combine(currentDir, newFolderNameWindow.Answer);
-                        if (!Directory.Exists(path))
+                        try
                         {
-                            Directory.CreateDirectory(path);
-                            updateDir(currentDir);
+                            string path = Path.Combine(currentDir, newFolderNameWindow.Answer);
+                            if (!Directory.Exists(path))
+                            {
+                                Directory.CreateDirectory(path);
+                                updateDir(currentDir);
+                            }
+                            else
+                            {
+                                MessageBox.Show("That folder already exists.", "Invalid Name", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                            }
                         }
-                        else
+                        catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException)
                         {
-                            MessageBox.Show("That folder already exists.", "Invalid Name", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                            // Characters that are not allowed in a path are refused here.
+                            MessageBox.Show("That folder name is not valid.", "Invalid Name", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         }
                     }
                 }

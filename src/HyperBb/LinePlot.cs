@@ -134,30 +134,35 @@ namespace HyperBb
 
         public void AddDataPoint(int seriesNum, double x, double y)
         {
-            if (seriesNum == 0)
+            // Worker threads add points while the UI thread clears and draws them, so the points
+            // change only under the model's SyncRoot, which OxyPlot also holds to read them.
+            lock (SyncRoot)
             {
-                // Once a series holds maxNumDataPoint points, each add drops the oldest first.
-                if (data1.Count >= maxNumDataPoint)
+                if (seriesNum == 0)
                 {
-                    data1.RemoveAt(0);
+                    // Once a series holds maxNumDataPoint points, each add drops the oldest first.
+                    if (data1.Count >= maxNumDataPoint)
+                    {
+                        data1.RemoveAt(0);
+                    }
+                    data1.Add(new DataPoint(x, y));
                 }
-                data1.Add(new DataPoint(x, y));
-            }
-            else if (seriesNum == 1)
-            {
-                if (data2.Count >= maxNumDataPoint)
+                else if (seriesNum == 1)
                 {
-                    data2.RemoveAt(0);
+                    if (data2.Count >= maxNumDataPoint)
+                    {
+                        data2.RemoveAt(0);
+                    }
+                    data2.Add(new DataPoint(x, y));
                 }
-                data2.Add(new DataPoint(x, y));
-            }
-            else
-            {
-                if (data3.Count >= maxNumDataPoint)
+                else
                 {
-                    data3.RemoveAt(0);
+                    if (data3.Count >= maxNumDataPoint)
+                    {
+                        data3.RemoveAt(0);
+                    }
+                    data3.Add(new DataPoint(x, y));
                 }
-                data3.Add(new DataPoint(x, y));
             }
 
             // The true argument makes OxyPlot re-read ItemsSource; without it new points would not
@@ -167,9 +172,12 @@ namespace HyperBb
 
         public void clearPlot()
         {
-            data1.Clear();
-            data2.Clear();
-            data3.Clear();
+            lock (SyncRoot)
+            {
+                data1.Clear();
+                data2.Clear();
+                data3.Clear();
+            }
             InvalidatePlot(true);
         }
     }

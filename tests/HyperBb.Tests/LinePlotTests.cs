@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Threading.Tasks;
 using OxyPlot;
 using OxyPlot.Axes;
 using Xunit;
@@ -25,6 +26,30 @@ namespace HyperBb.Tests
             Assert.Equal(new[] { new DataPoint(450, 1) }, plot.data1);
             Assert.Equal(new[] { new DataPoint(460, 2) }, plot.data2);
             Assert.Equal(new[] { new DataPoint(470, 3), new DataPoint(480, 4) }, plot.data3);
+        }
+
+        [Fact]
+        public void AddDataPointAndClearPlot_WaitWhileAnotherThreadHoldsTheModel()
+        {
+            LinePlot plot = ThreeSeries();
+            Task add, clear;
+
+            lock (plot.SyncRoot)
+            {
+                add = Task.Run(() => plot.AddDataPoint(0, 450, 1));
+                Assert.False(add.Wait(200));
+            }
+            Assert.True(add.Wait(5000));
+            Assert.Single(plot.data1);
+
+            lock (plot.SyncRoot)
+            {
+                clear = Task.Run(() => plot.clearPlot());
+                Assert.False(clear.Wait(200));
+                Assert.Single(plot.data1);
+            }
+            Assert.True(clear.Wait(5000));
+            Assert.Empty(plot.data1);
         }
 
         [Theory]
