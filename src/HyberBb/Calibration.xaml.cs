@@ -402,17 +402,17 @@ namespace HyberBb
 		/// </summary>
 		private void ChangeAxisScale(OxyPlot.Wpf.PlotView pView, int axisNum, String txt, bool Max, double minRange, double defaultMinimum = double.NaN)
 		{
-			var success = double.TryParse(txt, out var Min);
+			var success = double.TryParse(txt, out var value);
 
 			if (success)
 			{
 				if (Max)
 				{
-					pView.Model.Axes[axisNum].Maximum = Min;
+					pView.Model.Axes[axisNum].Maximum = value;
 				}
 				else
 				{
-					pView.Model.Axes[axisNum].Minimum = Min;
+					pView.Model.Axes[axisNum].Minimum = value;
 				}
 
 				pView.Model.Axes[axisNum].MinimumRange = 0;
@@ -758,9 +758,9 @@ namespace HyberBb
 			var boxcarHighOn = new System.Collections.Generic.List<double>();
 			var boxcarLowOn = new System.Collections.Generic.List<double>();
 			var boxcarRawOn = new System.Collections.Generic.List<double>();
-			var lpmtHighOn = new System.Collections.Generic.List<double>();
-			var lpmtLowOn = new System.Collections.Generic.List<double>();
-			var lpmtRawOn = new System.Collections.Generic.List<double>();
+			var netHigh = new System.Collections.Generic.List<double>();
+			var netLow = new System.Collections.Generic.List<double>();
+			var netRaw = new System.Collections.Generic.List<double>();
 			var wavelengths = new System.Collections.Generic.List<double>();
 
 			foreach (var record in records)
@@ -768,38 +768,38 @@ namespace HyberBb
 				boxcarHighOn.Add(record.pmtHighOn);
 				boxcarLowOn.Add(record.pmtLowOn);
 				boxcarRawOn.Add(record.pmtRawOn);
-				lpmtHighOn.Add(record.pmtHighOn - record.pmtHighOff);
-				lpmtLowOn.Add(record.pmtLowOn - record.pmtLowOff);
-				lpmtRawOn.Add(record.pmtRawOn - record.pmtRawOff);
+				netHigh.Add(record.pmtHighOn - record.pmtHighOff);
+				netLow.Add(record.pmtLowOn - record.pmtLowOff);
+				netRaw.Add(record.pmtRawOn - record.pmtRawOff);
 				wavelengths.Add(record.wavelength);
 			}
 
 			// Max and Average throw on an empty list; the caller reaches this only after a
 			// non-empty record list has given an index.
 			var maxHighOn = boxcarHighOn.Max();
-			var meanHighOn = lpmtHighOn.Average();
+			var meanHighOn = netHigh.Average();
 			// The high/low ratio is plotted only when neither channel's on count reaches
 			// saturationLevel and both mean net signals are above 50.
-			if (maxHighOn < saturationLevel && meanHighOn > 50 && boxcarLowOn.Max() < saturationLevel && lpmtLowOn.Average() > 50)  //Enough signal and not washing out the high or low gain.
+			if (maxHighOn < saturationLevel && meanHighOn > 50 && boxcarLowOn.Max() < saturationLevel && netLow.Average() > 50)  //Enough signal and not washing out the high or low gain.
 			{
 				//Get the ratio for every wavelength
 				for (int i = 0; i < boxcarHighOn.Count; ++i)
 				{
 					// A zero low-gain net signal plots as 0 instead of dividing by zero.
-					double value = (lpmtLowOn[i] == 0) ? 0 : lpmtHighOn[i] / lpmtLowOn[i];
+					double value = (netLow[i] == 0) ? 0 : netHigh[i] / netLow[i];
 					gainRatioLP.AddDataPoint(0, wavelengths[i], value);
 				}
 				gainRatioLP.AddDataPoint(0, double.NaN, double.NaN);
 			}
 
 			var maxLowOn = boxcarLowOn.Max();
-			var meanLowOn = lpmtLowOn.Average();
-			if (maxLowOn < saturationLevel && meanLowOn > 50 && boxcarRawOn.Max() < saturationLevel && lpmtRawOn.Average() > 50)
+			var meanLowOn = netLow.Average();
+			if (maxLowOn < saturationLevel && meanLowOn > 50 && boxcarRawOn.Max() < saturationLevel && netRaw.Average() > 50)
 			{//Enough signal and not washing out the low gain or the raw.
 				for (int i = 0; i < boxcarHighOn.Count; ++i)
 				{
 					// A zero raw net signal plots as 0 instead of dividing by zero.
-					double value = (lpmtRawOn[i] == 0) ? 0 : lpmtLowOn[i] / lpmtRawOn[i];
+					double value = (netRaw[i] == 0) ? 0 : netLow[i] / netRaw[i];
 					gainRatioLP.AddDataPoint(1, wavelengths[i], value);
 				}
 				gainRatioLP.AddDataPoint(1, double.NaN, double.NaN);
@@ -988,12 +988,12 @@ namespace HyberBb
 			// The first line is the echo; the value is the text after ':' in the second line, and
 			// 0 is returned when it is missing or not an integer.
 			MainWindow.port.ReadLine(); //This reads the carriage return/new line control codes. But in the interest of speed, again, not storing them.
-			int wavelength;
+			int value;
 			string[] receivedData = MainWindow.port.ReadLine().Split(':');
-			if (receivedData.Length < 2 || !Int32.TryParse(receivedData[1], out wavelength))
+			if (receivedData.Length < 2 || !Int32.TryParse(receivedData[1], out value))
 				return 0;
 			else
-				return wavelength;
+				return value;
 		}
 		#region Cal Tank Communications
 		private int MovePlaque(int distance_mm)
@@ -1042,8 +1042,7 @@ namespace HyberBb
 		private void Write2CalTank(string cmd)
 		{
 			//Send this one character at a time because the cal tank takes commands a character at a time...
-			var cmds = cmd;
-			foreach (var c in cmds)
+			foreach (var c in cmd)
 			{
 				CalTankPort.Write(c.ToString());
 				System.Threading.Thread.Sleep(10);
