@@ -495,7 +495,7 @@ namespace HyberBb
 				{
 					pView.Model.Axes[axisNum].MinimumRange = minRange;
 					pView.Model.Axes[axisNum].Minimum = defaultMinimum;
-					pView.Model.Axes[axisNum].AbsoluteMinimum = (double)0;
+					pView.Model.Axes[axisNum].AbsoluteMinimum = 0;
 				}
 			}
 			pView.InvalidatePlot(true);

@@ -216,15 +216,15 @@ namespace HyberBb
                     return;
                 serialLineFree = false;
             }
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 MainWindow mw = (MainWindow)Window.GetWindow(this);
                 mw.CollectDataTab.IsEnabled = false;
                 mw.TerminalTab.IsEnabled = false;
                 mw.CalibrationTab.IsEnabled = false;
                 mw.SettingsTab.IsEnabled = false;
-            }));
-            this.Dispatcher.Invoke((Action)(() =>
+            });
+            this.Dispatcher.Invoke(() =>
             {
                 Offload.IsEnabled = false;
                 OffloadIcon.Opacity = 0.5;
@@ -236,7 +236,7 @@ namespace HyberBb
 
                 Spinner.Visibility = Visibility.Visible; // Show the spinner
                 SpinTimer.Start(); // Start loading animation
-            }));
+            });
 
             // The callback must be installed before getFileNames runs, because that call reports
             // the count through it as the listing arrives.
@@ -282,14 +282,14 @@ namespace HyberBb
             fadeOutSpinner();
             SpinTimer.Stop();
             serialLineFree = true;
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 MainWindow mw = (MainWindow)Window.GetWindow(this);
                 mw.CollectDataTab.IsEnabled = true;
                 mw.TerminalTab.IsEnabled = true;
                 mw.CalibrationTab.IsEnabled = true;
                 mw.SettingsTab.IsEnabled = true;
-            }));
+            });
         }
         void fadeOutSpinner() // Fades and shrinks the spinner, then hides it and restores its size.
         {
@@ -370,7 +370,7 @@ namespace HyberBb
             
             // On failure the instrument list and the Offload/Delete buttons are cleared so no
             // stale file names can be acted on.
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 comLabel.Content = "";
                 Files_ListView.ItemsSource = null;
@@ -379,7 +379,7 @@ namespace HyberBb
                 OffloadIcon.Opacity = 0.5;
                 Delete_Button.IsEnabled = false;
                 DeleteIcon.Opacity = 0.5;
-            }));
+            });
             
             fadeOutSpinner();
             
@@ -426,7 +426,7 @@ namespace HyberBb
         {
             // The timer's Elapsed event runs off the UI thread, so the transform must be set
             // through the Dispatcher.
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 RotateTransform rotationTransform;
 
@@ -441,7 +441,7 @@ namespace HyberBb
                 }
                 Spinner.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
                 Spinner.RenderTransform = rotationTransform;
-            }));
+            });
         }
         // ------------------------- INTERFACE FUNCTIONS -------------------------
         private void Files_Local_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -601,26 +601,26 @@ namespace HyberBb
 
                     // Gives the percentage of all selected bytes. For example, 1300 of 4000 total
                     // gives 32.5, which is shown as "32 %" after truncation.
-                    float overallRatio = totalSize == 0 ? 0 : (float)totalTransfered / (float)totalSize * 100;
+                    float overallRatio = totalSize == 0 ? 0 : (float)totalTransfered / totalSize * 100;
                     // fileIndex only advances after a file is received, so it points at the size
                     // of the file currently being offloaded. A size of 0 shows 0 %.
-                    float fileRatio = fileSizeArray[fileIndex] == 0 ? 0 : (float)YM.filePosition / (float)fileSizeArray[fileIndex] * 100;
+                    float fileRatio = fileSizeArray[fileIndex] == 0 ? 0 : (float)YM.filePosition / fileSizeArray[fileIndex] * 100;
 
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         OverallPB.Value = overallRatio;
                         OverallProgressText.Content = ((int)overallRatio).ToString() + " %";
                         FilePB.Value = fileRatio;
                         FileProgressText.Content = ((int)fileRatio).ToString() + " %";
-                    }));
+                    });
                 };
 
                 foreach (int i in selectedItemIndexes)
                 {
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         CurrentFileLabel.Content = "Offloading File '" + files[i].Name + "'";
-                    }));
+                    });
                     bool fileReceived = YM.GetFile(files[i].Name, currentDir, Properties.Settings.Default.OffloadBaud);
 
                     // Checked before the failure test, so a user cancel ends the loop without
@@ -637,20 +637,20 @@ namespace HyberBb
                     // full.
                     previousTransfer = 0;
                     fileIndex++;
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         // Re-lists the local folder after each file so completed files appear
                         // while the rest are still transferring.
                         updateDir(currentDir);
                         FilePB.Value = 0;
                         FileProgressText.Content = "0 %";
-                    }));
+                    });
                 }
 
                 // Cleared here so the next offload does not start already cancelled.
                 Cancel = false;
 
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     updateDir(currentDir);
                     cancelTransfer.Visibility = Visibility.Hidden;
@@ -678,7 +678,7 @@ namespace HyberBb
                     mw.TerminalTab.IsEnabled = true;
                     mw.CalibrationTab.IsEnabled = true;
                     mw.SettingsTab.IsEnabled = true;
-                }));
+                });
             });
             
         }
@@ -724,14 +724,14 @@ namespace HyberBb
             DeleteIcon.Opacity = 0.5;
             Files_ListView.IsEnabled = false;
             
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 MainWindow mw = (MainWindow)Window.GetWindow(this);
                 mw.CollectDataTab.IsEnabled = false;
                 mw.TerminalTab.IsEnabled = false;
                 mw.CalibrationTab.IsEnabled = false;
                 mw.SettingsTab.IsEnabled = false;
-            }));
+            });
 
             // Get the file names
             string[] names = new string[Files_ListView.SelectedItems.Count];
@@ -751,17 +751,17 @@ namespace HyberBb
             CurrentFileLabel.Content = "Deleting File '" + names[0] + "'";
             SQComms.numFilesDeleted = delegate (int num)
             {
-                Dispatcher.Invoke((Action)(() => 
+                Dispatcher.Invoke(() => 
                 {
                     // The percentage comes from the number deleted so far. For example, 2 of 8
                     // gives 25 %. While files remain, the label is moved on to the next name,
                     // names[num].
-                    float overallRatio = (float)num / (float)names.Length * 100;
+                    float overallRatio = (float)num / names.Length * 100;
                     OverallPB.Value = overallRatio;
                     OverallProgressText.Content = ((int)overallRatio).ToString() + " %";
                     if (num < names.Length)
                         CurrentFileLabel.Content = "Deleting File '" + names[num] + "'";
-                }));
+                });
             };
             
             Task.Factory.StartNew(() => 
@@ -769,7 +769,7 @@ namespace HyberBb
                 SQComms.deleteFiles(port, names);
                 // Pauses before the relist so the instrument can settle after the last deletion.
                 Thread.Sleep(1000);
-                Dispatcher.Invoke((Action)(() => 
+                Dispatcher.Invoke(() => 
                 {
                     OverallPB.Value = 0;
                     OverallProgressText.Content = "0 %";
@@ -786,7 +786,7 @@ namespace HyberBb
                     mw.TerminalTab.IsEnabled = true;
                     mw.CalibrationTab.IsEnabled = true;
                     mw.SettingsTab.IsEnabled = true;
-                }));
+                });
                 // Must be freed before RefreshInstrFiles, which returns at once while the line is
                 // busy.
                 serialLineFree = true;
